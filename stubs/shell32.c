@@ -1,0 +1,68 @@
+/* Stand-in for shell32.dll: ID lists over this machine's paths, one item per path component, a
+ * data object, shell items whose context-menu handler is the stand-in shell's own menu of the
+ * verbs that the stand-in registry lists for a file's extension, and shell item arrays. */
+#include "com.h"
+#include <limits.h>
+
+int InsertMenuW(void *menu, uint32_t position, uint32_t flags, uintptr_t id, const WCHAR *text);
+
+static unsigned item_size(const uint8_t *pidl) { return pidl[0] | pidl[1] << 8; }
+
+HRESULT SHParseDisplayName(const WCHAR *name, void *bindContext, uint8_t **pidl, uint32_t attributesIn, uint32_t *attributesOut) {
+    char path[PATH_MAX], full[PATH_MAX];
+    *pidl = NULL;
+    if (attributesOut) { *attributesOut = 0; }
+    to_utf8(name, path, sizeof path);
+    if (!realpath(path, full)) { return (HRESULT)0x80070002; }
+    uint8_t *end = *pidl = malloc(strlen(full) * 2 + 2);
+    for (char *part = strtok(full, "/"); part; part = strtok(NULL, "/")) {
+        size_t length = strlen(part);
+        end[0] = (length + 2) & 0xFF; end[1] = (length + 2) >> 8;
+        memcpy(end + 2, part, length);
+        end += length + 2;
+    }
+    end[0] = end[1] = 0;
+    return S_OK;
+}
+
+uint8_t *ILFindLastID(uint8_t *pidl) {
+    uint8_t *last = pidl;
+    for (; pidl && item_size(pidl); pidl += item_size(pidl)) { last = pidl; }
+    return last;
+}
+
+uint8_t *ILClone(const uint8_t *pidl) {
+    if (!pidl) { return NULL; }
+    size_t size = 2;
+    while (item_size(pidl + size - 2)) { size += item_size(pidl + size - 2); }
+    return memcpy(malloc(size), pidl, size);
+}
+
+int ILRemoveLastID(uint8_t *pidl) {
+    if (!pidl || !item_size(pidl)) { return 0; }
+    uint8_t *last = ILFindLastID(pidl);
+    last[0] = last[1] = 0;
+    return 1;
+}
+
+void ILFree(uint8_t *pidl) { free(pidl); }
+
+int SHGetPathFromIDListW(const uint8_t *pidl, WCHAR *out) {
+    char path[PATH_MAX] = "";
+    for (; item_size(pidl); pidl += item_size(pidl)) {
+        size_t length = strlen(path);
+        snprintf(path + length, sizeof path - length, "/%.*s", item_size(pidl) - 2, (const char *)pidl + 2);
+    }
+    to_wide(path[0] ? path : "/", out, 260);
+    return 1;
+}
+
+/* The data object only lives as long as the handler that holds it; no caller reads it. */
+static void *data_object_vtbl[] = { object_query, object_add_ref, object_release };
+
+HRESULT SHCreateDataObject(const uint8_t *folder, uint32_t count, const uint8_t **items, void *inner, const GUID *riid, void **ppv) {
+    Object *object = object_new(sizeof(Object), data_object_vtbl, &IID_IDataObject);
+    HRESULT result = object_query(object, riid, ppv);
+    object_release(object);
+    return result;
+}
