@@ -66,3 +66,53 @@ HRESULT SHCreateDataObject(const uint8_t *folder, uint32_t count, const uint8_t 
     object_release(object);
     return result;
 }
+
+/* The stand-in shell's own context menu for an item: the verbs of its file's extension. */
+typedef struct { Object base; char extension[256]; int count; char verbs[64][256]; } ShellMenu;
+
+static HRESULT shell_menu_query_contents(ShellMenu *menu, void *hmenu, uint32_t index, uint32_t first, uint32_t last, uint32_t flags) {
+    char line[1024];
+    WCHAR caption[1024];
+    for (char *value; menu->count < 64 && first + menu->count <= last
+            && (value = registry_lookup("verb", menu->extension, menu->count, line, sizeof line)); menu->count++) {
+        char *tab = strchr(value, '\t');
+        if (!tab) { break; }
+        *tab = 0;
+        snprintf(menu->verbs[menu->count], sizeof menu->verbs[0], "%s", value);
+        to_wide(tab + 1, caption, 1024);
+        InsertMenuW(hmenu, index + menu->count, MF_BYPOSITION, first + menu->count, caption);
+    }
+    return menu->count;
+}
+
+static HRESULT shell_menu_get_command_string(ShellMenu *menu, uintptr_t offset, uint32_t type, uint32_t *reserved, WCHAR *name, uint32_t count) {
+    if (type != GCS_VERBW || offset >= (uintptr_t)menu->count) { return E_INVALIDARG; }
+    to_wide(menu->verbs[offset], name, count);
+    return S_OK;
+}
+
+static void *shell_menu_vtbl[] = { object_query, object_add_ref, object_release, shell_menu_query_contents, not_implemented, shell_menu_get_command_string };
+
+typedef struct { Object base; char path[PATH_MAX]; } ShellItem;
+
+static HRESULT bind_to_handler(ShellItem *item, void *bindContext, const GUID *handler, const GUID *riid, void **ppv) {
+    if (!same_guid(handler, &BHID_SFUIObject)) { *ppv = NULL; return E_INVALIDARG; }
+    ShellMenu *menu = object_new(sizeof(ShellMenu), shell_menu_vtbl, &IID_IContextMenu);
+    char *name = strrchr(item->path, '/'), *dot = strrchr(name, '.');
+    snprintf(menu->extension, sizeof menu->extension, "%s", dot ? dot : "");
+    HRESULT result = object_query(&menu->base, riid, ppv);
+    object_release(&menu->base);
+    return result;
+}
+
+static void *shell_item_vtbl[] = { object_query, object_add_ref, object_release, bind_to_handler };
+
+HRESULT SHCreateItemFromParsingName(const WCHAR *name, void *bindContext, const GUID *riid, void **ppv) {
+    char path[PATH_MAX];
+    *ppv = NULL;
+    to_utf8(name, path, sizeof path);
+    ShellItem *item = object_new(sizeof(ShellItem), shell_item_vtbl, &IID_IShellItem);
+    HRESULT result = realpath(path, item->path) ? object_query(&item->base, riid, ppv) : (HRESULT)0x80070002;
+    object_release(&item->base);
+    return result;
+}
