@@ -116,3 +116,19 @@ HRESULT SHCreateItemFromParsingName(const WCHAR *name, void *bindContext, const 
     object_release(&item->base);
     return result;
 }
+
+/* A shell item array; its callers here only count it. */
+static const GUID IID_IShellItemArray = {0xb63ea76d, 0x1f85, 0x456f, {0xa1, 0x9c, 0x48, 0x15, 0x9e, 0xfa, 0x85, 0x8b}};
+
+typedef struct { Object base; uint32_t count; } ItemArray;
+
+static HRESULT get_count(ItemArray *items, uint32_t *count) { *count = items->count; return S_OK; }
+
+static void *item_array_vtbl[] = { object_query, object_add_ref, object_release, not_implemented, not_implemented, not_implemented, not_implemented, get_count };
+
+HRESULT SHCreateShellItemArrayFromIDLists(uint32_t count, const uint8_t **pidls, void **ppv) {
+    ItemArray *items = object_new(sizeof(ItemArray), item_array_vtbl, &IID_IShellItemArray);
+    items->count = count;
+    *ppv = items;
+    return S_OK;
+}
