@@ -57,6 +57,18 @@ static inline HRESULT object_query(Object *object, const GUID *riid, void **ppv)
     *ppv = object;
     return S_OK;
 }
+/* Hands a new object out as riid, or frees it when it lacks that interface. */
+static inline HRESULT object_hand_out(Object *object, const GUID *riid, void **ppv) {
+    HRESULT result = object_query(object, riid, ppv);
+    object_release(object);
+    return result;
+}
+/* The class object of a sample server, which makes one class: a factory whose CreateInstance is create. */
+static inline HRESULT class_object(HRESULT (*create)(Object *, void *, const GUID *, void **), const GUID *riid, void **ppv) {
+    static void *vtbl[] = { object_query, object_add_ref, object_release, NULL };
+    vtbl[3] = create;
+    return object_hand_out(object_new(sizeof(Object), vtbl, &IID_IClassFactory), riid, ppv);
+}
 /* Fills vtable slots that no caller uses, so that the later slots keep their places. */
 static inline HRESULT not_implemented(void) { return E_NOTIMPL; }
 

@@ -20,18 +20,7 @@ static HRESULT get_icon(Object *command, void *items, WCHAR **icon) {
 static void *command_vtbl[] = { object_query, object_add_ref, object_release, get_title, get_icon };
 
 static HRESULT create_instance(Object *factory, void *outer, const GUID *riid, void **ppv) {
-    Object *command = object_new(sizeof(Object), command_vtbl, &IID_IExplorerCommand);
-    HRESULT result = object_query(command, riid, ppv);
-    object_release(command);
-    return result;
+    return object_hand_out(object_new(sizeof(Object), command_vtbl, &IID_IExplorerCommand), riid, ppv);
 }
 
-static void *factory_vtbl[] = { object_query, object_add_ref, object_release, create_instance };
-
-/* This library serves one class. */
-HRESULT DllGetClassObject(const GUID *clsid, const GUID *riid, void **ppv) {
-    Object *factory = object_new(sizeof(Object), factory_vtbl, &IID_IClassFactory);
-    HRESULT result = object_query(factory, riid, ppv);
-    object_release(factory);
-    return result;
-}
+HRESULT DllGetClassObject(const GUID *clsid, const GUID *riid, void **ppv) { return class_object(create_instance, riid, ppv); }

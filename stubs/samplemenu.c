@@ -88,12 +88,4 @@ static HRESULT create_instance(Object *factory, void *outer, const GUID *riid, v
     return result;
 }
 
-static void *factory_vtbl[] = { object_query, object_add_ref, object_release, create_instance };
-
-/* This library serves one class. */
-HRESULT DllGetClassObject(const GUID *clsid, const GUID *riid, void **ppv) {
-    Object *factory = object_new(sizeof(Object), factory_vtbl, &IID_IClassFactory);
-    HRESULT result = object_query(factory, riid, ppv);
-    object_release(factory);
-    return result;
-}
+HRESULT DllGetClassObject(const GUID *clsid, const GUID *riid, void **ppv) { return class_object(create_instance, riid, ppv); }

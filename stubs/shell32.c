@@ -61,10 +61,7 @@ int SHGetPathFromIDListW(const uint8_t *pidl, WCHAR *out) {
 static void *data_object_vtbl[] = { object_query, object_add_ref, object_release };
 
 HRESULT SHCreateDataObject(const uint8_t *folder, uint32_t count, const uint8_t **items, void *inner, const GUID *riid, void **ppv) {
-    Object *object = object_new(sizeof(Object), data_object_vtbl, &IID_IDataObject);
-    HRESULT result = object_query(object, riid, ppv);
-    object_release(object);
-    return result;
+    return object_hand_out(object_new(sizeof(Object), data_object_vtbl, &IID_IDataObject), riid, ppv);
 }
 
 /* The stand-in shell's own context menu for an item: the verbs of its file's extension. */
@@ -100,9 +97,7 @@ static HRESULT bind_to_handler(ShellItem *item, void *bindContext, const GUID *h
     ShellMenu *menu = object_new(sizeof(ShellMenu), shell_menu_vtbl, &IID_IContextMenu);
     char *name = strrchr(item->path, '/'), *dot = strrchr(name, '.');
     snprintf(menu->extension, sizeof menu->extension, "%s", dot ? dot : "");
-    HRESULT result = object_query(&menu->base, riid, ppv);
-    object_release(&menu->base);
-    return result;
+    return object_hand_out(&menu->base, riid, ppv);
 }
 
 static void *shell_item_vtbl[] = { object_query, object_add_ref, object_release, bind_to_handler };
@@ -112,9 +107,9 @@ HRESULT SHCreateItemFromParsingName(const WCHAR *name, void *bindContext, const 
     *ppv = NULL;
     to_utf8(name, path, sizeof path);
     ShellItem *item = object_new(sizeof(ShellItem), shell_item_vtbl, &IID_IShellItem);
-    HRESULT result = realpath(path, item->path) ? object_query(&item->base, riid, ppv) : (HRESULT)0x80070002;
+    if (realpath(path, item->path)) { return object_hand_out(&item->base, riid, ppv); }
     object_release(&item->base);
-    return result;
+    return (HRESULT)0x80070002;
 }
 
 /* A shell item array; its callers here only count it. */
