@@ -41,7 +41,7 @@ static HRESULT query(Handler *handler, const GUID *riid, void **ppv) {
     return S_OK;
 }
 
-static HRESULT query_contents(Handler *handler, void *menu, uint32_t index, uint32_t first, uint32_t last, uint32_t flags) {
+static HRESULT query_context_menu(Handler *handler, void *menu, uint32_t index, uint32_t first, uint32_t last, uint32_t flags) {
     int selection = handler->data != NULL;
     char text[8192];
     WCHAR wide[8192];
@@ -54,8 +54,6 @@ static HRESULT query_contents(Handler *handler, void *menu, uint32_t index, uint
     }
     return 4;
 }
-
-static HRESULT invoke_command(Handler *handler, void *info) { return E_NOTIMPL; }
 
 static HRESULT get_command_string(Handler *handler, uintptr_t offset, uint32_t type, uint32_t *reserved, WCHAR *name, uint32_t count) {
     if (type != GCS_HELPTEXTW || offset >= 4) { return E_INVALIDARG; }
@@ -77,7 +75,7 @@ static HRESULT initialize(void *init, const void *folder, void *data, void *key)
     return S_OK;
 }
 
-static void *menu_vtbl[] = { query, add_ref, release, query_contents, invoke_command, get_command_string };
+static void *menu_vtbl[] = { query, add_ref, release, query_context_menu, not_implemented, get_command_string };
 static void *init_vtbl[] = { init_query, init_add_ref, init_release, initialize };
 
 static HRESULT create_instance(Object *factory, void *outer, const GUID *riid, void **ppv) {

@@ -67,7 +67,7 @@ HRESULT SHCreateDataObject(const uint8_t *folder, uint32_t count, const uint8_t 
 /* The stand-in shell's own context menu for an item: the verbs of its file's extension. */
 typedef struct { Object base; char extension[256]; int count; char verbs[64][256]; } ShellMenu;
 
-static HRESULT shell_menu_query_contents(ShellMenu *menu, void *hmenu, uint32_t index, uint32_t first, uint32_t last, uint32_t flags) {
+static HRESULT shell_menu_query_context_menu(ShellMenu *menu, void *hmenu, uint32_t index, uint32_t first, uint32_t last, uint32_t flags) {
     char line[1024];
     WCHAR caption[1024];
     for (char *value; menu->count < 64 && first + menu->count <= last
@@ -88,7 +88,7 @@ static HRESULT shell_menu_get_command_string(ShellMenu *menu, uintptr_t offset, 
     return S_OK;
 }
 
-static void *shell_menu_vtbl[] = { object_query, object_add_ref, object_release, shell_menu_query_contents, not_implemented, shell_menu_get_command_string };
+static void *shell_menu_vtbl[] = { object_query, object_add_ref, object_release, shell_menu_query_context_menu, not_implemented, shell_menu_get_command_string };
 
 typedef struct { Object base; char path[PATH_MAX]; } ShellItem;
 
