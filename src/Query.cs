@@ -55,7 +55,7 @@ namespace ShellMenuQuery {
             int initResult = CoInitializeEx(IntPtr.Zero, 2);
             try {
                 if (argument == null) { argument = ""; }
-                string[] parts = argument.Trim().Split(new char[] { '\t' });
+                string[] parts = argument.Trim(new char[] { ' ', '\r', '\n' }).Split(new char[] { '\t' });
                 if (parts.Length < 4) { return 2; }
                 // Taken before any reader runs so the catch block can still report into the output
                 // file.

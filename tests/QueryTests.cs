@@ -35,7 +35,7 @@ namespace ShellMenuQuery.Tests {
 
         [Fact]
         public void VerbsModeListsTheVerbsOfTheFilesExtension() {
-            Assert.Equal(0, Run("-", Sample("a.txt"), Output, "verbs"));
+            Assert.Equal(0, Run("", Sample("a.txt"), Output, "verbs"));
             Assert.Equal("open\t&Open\nprint\t&Print\nedit\t&Edit\n", File.ReadAllText(Output));
             Assert.Equal(0, Run("-", Sample("b.dat"), Output, "verbs"));
             Assert.Equal("", File.ReadAllText(Output));
