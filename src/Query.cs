@@ -16,8 +16,7 @@ using System.Runtime.InteropServices;
 namespace ShellMenuQuery {
     public static class Query {
         /// <summary>
-        /// Makes menu APIs address items by zero-based position, not by command id; GetMenuState
-        /// gets the same value as a literal.
+        /// Makes menu APIs address items by zero-based position, not by command id.
         /// </summary>
         private const uint MF_BYPOSITION = 0x00000400;
         /// <summary>
@@ -144,7 +143,7 @@ namespace ShellMenuQuery {
                 List<string> values = new List<string>();
                 int count = GetMenuItemCount(menu);
                 for (int index = 0; index < count; index++) {
-                    uint state = GetMenuState(menu, (uint)index, 0x00000400);
+                    uint state = GetMenuState(menu, (uint)index, MF_BYPOSITION);
                     // GetMenuState returns uint.MaxValue for a bad position, so bit 0x800 is
                     // tested only on a real state.
                     if (state != uint.MaxValue && (state & 0x00000800) != 0) { continue; }
