@@ -181,10 +181,10 @@ namespace ShellMenuQuery {
                 Guid itemId = new Guid("43826d1e-e718-42ee-bc55-a1e261c37bfe");
                 if (SHCreateItemFromParsingName(samplePath, IntPtr.Zero, ref itemId, out item) != 0 || item == null) { return ""; }
                 Guid handlerId = new Guid("3981e225-f559-11d3-8e3a-00c04f6837d5");
-                Guid unknownId = new Guid("000214E4-0000-0000-C000-000000000046");
+                Guid contextMenuId = new Guid("000214E4-0000-0000-C000-000000000046");
                 IntPtr unknown;
                 // The requested interface id is the same one IContextMenu declares below.
-                if (item.BindToHandler(IntPtr.Zero, ref handlerId, ref unknownId, out unknown) != 0 || unknown == IntPtr.Zero) { return ""; }
+                if (item.BindToHandler(IntPtr.Zero, ref handlerId, ref contextMenuId, out unknown) != 0 || unknown == IntPtr.Zero) { return ""; }
                 // The runtime wrapper takes its own reference, so the raw pointer from
                 // BindToHandler is released at once.
                 try { rawHandler = Marshal.GetObjectForIUnknown(unknown); }
