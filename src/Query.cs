@@ -311,13 +311,13 @@ namespace ShellMenuQuery {
         /// Returns the raw, uncleaned string for the command at offset id, or "" on failure or
         /// exception.
         /// </summary>
-        private static string CommandString(IContextMenu menu, uint id, uint type) {
+        private static string CommandString(IContextMenu handler, uint id, uint type) {
             IntPtr pointer = Marshal.AllocHGlobal(1024);
             try {
                 // 1024 bytes hold 512 UTF-16 characters; zeroing them guarantees a terminator even
                 // when the handler writes nothing.
                 for (int i = 0; i < 512; i++) { Marshal.WriteInt16(pointer, i * 2, 0); }
-                if (menu.GetCommandString((UIntPtr)id, type, IntPtr.Zero, pointer, 512) < 0) { return ""; }
+                if (handler.GetCommandString((UIntPtr)id, type, IntPtr.Zero, pointer, 512) < 0) { return ""; }
                 return Marshal.PtrToStringUni(pointer);
             } catch {
                 return "";
@@ -366,13 +366,13 @@ namespace ShellMenuQuery {
         /// Last fallback: maps position to command id and asks the handler for help text at offset
         /// id - 1.
         /// </summary>
-        private static string CommandHelp(IContextMenu menu, IntPtr hmenu, int index) {
+        private static string CommandHelp(IContextMenu handler, IntPtr hmenu, int index) {
             uint id = GetMenuItemID(hmenu, index);
             if (id == uint.MaxValue || id == 0) { return ""; }
             IntPtr pointer = Marshal.AllocHGlobal(1024);
             try {
                 for (int i = 0; i < 512; i++) { Marshal.WriteInt16(pointer, i * 2, 0); }
-                if (menu.GetCommandString((UIntPtr)(id - 1), GCS_HELPTEXTW, IntPtr.Zero, pointer, 512) < 0) { return ""; }
+                if (handler.GetCommandString((UIntPtr)(id - 1), GCS_HELPTEXTW, IntPtr.Zero, pointer, 512) < 0) { return ""; }
                 return Clean(Marshal.PtrToStringUni(pointer));
             } finally {
                 Marshal.FreeHGlobal(pointer);
