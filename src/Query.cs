@@ -129,8 +129,7 @@ namespace ShellMenuQuery {
                 // Initialize failures, including a handler without IShellExtInit, are ignored so
                 // the menu can still be queried.
                 try {
-                    IShellExtInit initializer = (IShellExtInit)rawHandler;
-                    initializer.Initialize(parentPidl, dataObject, IntPtr.Zero);
+                    ((IShellExtInit)rawHandler).Initialize(parentPidl, dataObject, IntPtr.Zero);
                 } catch { }
                 // This cast throws for a class that is not a context menu handler, which ends up
                 // in Run's catch.
